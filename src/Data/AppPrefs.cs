@@ -28,8 +28,8 @@ public sealed class AppPrefs
         public bool WantReconnect { get; set; }
     }
 
-    private static readonly string Dir =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "XboardVpn");
+    internal static readonly string Dir =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "XboardVpn");
     /// <summary>
     /// This field is named File, which hides System.IO.File inside this type, so the calls below
     /// use the fully qualified name.

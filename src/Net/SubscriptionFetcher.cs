@@ -61,7 +61,7 @@ public sealed class SubscriptionFetcher
     {
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FeiXiang");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "FeiXiang");
             Directory.CreateDirectory(dir);
             // A parse error or a non-object root throws here and ends in the catch below, so no
             // file is written and any earlier one stays.
