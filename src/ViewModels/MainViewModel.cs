@@ -326,7 +326,8 @@ public sealed class MainViewModel : ObservableObject
             var meta = c?["metadata"];
             var chains = (c?["chains"] as JsonArray ?? []).Select(x => x?.GetValue<string>()).ToList();
             var proxied = !chains.Contains(_directTag);
-            return new ConnectionRow($"{meta?["host"]}:{meta?["destinationPort"]}",
+            var host = meta?["host"]?.ToString() is { Length: > 0 } name ? name : meta?["destinationIP"]?.ToString();
+            return new ConnectionRow($"{host}:{meta?["destinationPort"]}",
                 proxied ? "代理 · " + chains.FirstOrDefault() : "直连", proxied);
         }).ToList();
         Connections = rows.Count;
