@@ -680,7 +680,7 @@ public static partial class ConfigProcessor
         return null;
     }
 
-    private static string? OutboundTagOfType(JsonObject root, string type)
+    internal static string? OutboundTagOfType(JsonObject root, string type)
     {
         if (root["outbounds"] is not JsonArray outbounds) return null;
         foreach (var node in outbounds)

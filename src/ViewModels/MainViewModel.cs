@@ -190,7 +190,7 @@ public sealed class MainViewModel : ObservableObject
         var current = AllNodes.FirstOrDefault(n => n.IsCurrent && n.GroupTag != null);
         var selector = outbounds.FirstOrDefault(o => TypeOf(o) == "selector" && o!["tag"]?.GetValue<string>() == current?.GroupTag);
         if (selector is not null) selector["default"] = current!.Tag;
-        _directTag = outbounds.FirstOrDefault(o => TypeOf(o) == "direct")?["tag"]?.GetValue<string>() ?? "direct";
+        _directTag = ConfigProcessor.OutboundTagOfType(root, "direct") ?? "direct";
         File.WriteAllText(RunConfigPath, root.ToJsonString());
 
         SingBoxController.Start(RunConfigPath);
