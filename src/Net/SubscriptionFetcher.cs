@@ -108,8 +108,8 @@ public sealed class SubscriptionFetcher
     /// <summary>可选内容：失败或为空时返回 null，避免干扰主流程。</summary>
     private async Task<string?> TryFetchTextAsync(string subscribeUrl, string flag, string userAgent, CancellationToken ct)
     {
-        // Up to three attempts. A non-success status, a blank body or any exception, cancellation
-        // included, moves on to the next try, and null is returned after the third.
+        // Up to three attempts. A non-success status, a blank body or any exception other than the
+        // caller's cancellation moves on to the next try, and null is returned after the third.
         for (var attempt = 0; attempt < 3; attempt++)
         {
             try
@@ -121,7 +121,7 @@ public sealed class SubscriptionFetcher
                 var content = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(content)) return content;
             }
-            catch { }
+            catch when (!ct.IsCancellationRequested) { }
         }
         return null;
     }
