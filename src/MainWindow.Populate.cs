@@ -511,7 +511,7 @@ namespace XboardVpn
 
             var sectionsList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<RegionSection>((_, _) => (Control)TemplateBuilders.Build_1(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<RegionSection>((_, _) => TemplateBuilders.BuildRegionSection(serviceProvider))
             };
             sectionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
             sectionsScroll.Content = sectionsList;
@@ -601,7 +601,7 @@ namespace XboardVpn
 
             var connectionsList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<ConnectionRow>((_, _) => (Control)TemplateBuilders.Build_3(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<ConnectionRow>((_, _) => TemplateBuilders.BuildConnectionRow(serviceProvider))
             };
             connectionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ActiveConnections"));
             connectionsScroll.Content = connectionsList;
@@ -703,7 +703,7 @@ namespace XboardVpn
 
             var proxyRulesList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate(_ => true, (_, _) => (Control)TemplateBuilders.Build_4(serviceProvider))
+                ItemTemplate = new FuncDataTemplate(_ => true, (_, _) => TemplateBuilders.BuildProxyRuleRow(serviceProvider))
             };
             proxyRulesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProxyRules"));
             rulesContent.Children.Add(proxyRulesList);
@@ -758,7 +758,7 @@ namespace XboardVpn
 
             var directRulesList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate(_ => true, (_, _) => (Control)TemplateBuilders.Build_5(serviceProvider))
+                ItemTemplate = new FuncDataTemplate(_ => true, (_, _) => TemplateBuilders.BuildDirectRuleRow(serviceProvider))
             };
             directRulesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DirectRules"));
             rulesContent.Children.Add(directRulesList);

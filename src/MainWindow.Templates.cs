@@ -43,7 +43,7 @@ public partial class MainWindow
         }
 
         /// <summary>RegionSection: a header that folds the section, and its node rows.</summary>
-        public static Control Build_1(IServiceProvider services)
+        public static Control BuildRegionSection(IServiceProvider services)
         {
             var header = new Border { Background = Brushes.Transparent, Padding = new Thickness(4, 10, 4, 4), Cursor = new Cursor(StandardCursorType.Hand) };
             header.Tapped += Window(services).OnToggleRegion;
@@ -56,14 +56,14 @@ public partial class MainWindow
             headerGrid.Children.Add(count);
             header.Child = headerGrid;
 
-            var nodes = new ItemsControl { ItemTemplate = new FuncDataTemplate<NodeRow>((_, _) => Build_2(services)) };
+            var nodes = new ItemsControl { ItemTemplate = new FuncDataTemplate<NodeRow>((_, _) => BuildNodeRow(services)) };
             nodes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Nodes"));
             nodes.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
             return new StackPanel { Children = { header, nodes } };
         }
 
         /// <summary>NodeRow: tag, latency, and a mark on the current node; a tap selects it.</summary>
-        public static Control Build_2(IServiceProvider services)
+        public static Control BuildNodeRow(IServiceProvider services)
         {
             var row = new Border
             {
@@ -92,7 +92,7 @@ public partial class MainWindow
         }
 
         /// <summary>ConnectionRow: host and route, blue when proxied, green when direct.</summary>
-        public static Control Build_3(IServiceProvider services)
+        public static Control BuildConnectionRow(IServiceProvider services)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 3) };
             var color = new Binding("IsProxy") { Converter = new FuncValueConverter<bool, IBrush>(proxied => proxied ? Blue : Green) };
@@ -108,10 +108,10 @@ public partial class MainWindow
         }
 
         /// <summary>A force-proxy domain with its remove button.</summary>
-        public static Control Build_4(IServiceProvider services) => RuleRow(Window(services).OnRemoveRule);
+        public static Control BuildProxyRuleRow(IServiceProvider services) => RuleRow(Window(services).OnRemoveRule);
 
         /// <summary>A force-direct domain with its remove button.</summary>
-        public static Control Build_5(IServiceProvider services) => RuleRow(Window(services).OnRemoveDirectRule);
+        public static Control BuildDirectRuleRow(IServiceProvider services) => RuleRow(Window(services).OnRemoveDirectRule);
 
         private static Control RuleRow(EventHandler<RoutedEventArgs> onRemove)
         {
