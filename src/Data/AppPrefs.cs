@@ -30,11 +30,7 @@ public sealed class AppPrefs
 
     internal static readonly string Dir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "XboardVpn");
-    /// <summary>
-    /// This field is named File, which hides System.IO.File inside this type, so the calls below
-    /// use the fully qualified name.
-    /// </summary>
-    private static readonly string File = Path.Combine(Dir, "prefs.json");
+    private static readonly string FilePath = Path.Combine(Dir, "prefs.json");
 
     private Session _session = new();
 
@@ -69,8 +65,8 @@ public sealed class AppPrefs
     {
         try
         {
-            if (System.IO.File.Exists(File))
-                _session = JsonSerializer.Deserialize<Session>(System.IO.File.ReadAllText(File)) ?? new();
+            if (File.Exists(FilePath))
+                _session = JsonSerializer.Deserialize<Session>(File.ReadAllText(FilePath)) ?? new();
         }
         catch { /* 文件损坏按全新状态处理 */ }
     }
@@ -80,7 +76,7 @@ public sealed class AppPrefs
         // There is no try here. An IO failure throws to the caller of the setter or Save method
         // after the in-memory value has already changed.
         Directory.CreateDirectory(Dir);
-        System.IO.File.WriteAllText(File, JsonSerializer.Serialize(_session));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(_session));
     }
 
     public void SaveSession(string panel, string auth, string email)
